@@ -1,0 +1,10 @@
+namespace FPAgileTP
+{
+    // The slap types of StartCapture, as the plain slap codes of the ANSI/NIST standard.
+    public static class C
+    {
+        public const int RightSlap = 13;
+        public const int LeftSlap = 14;
+        public const int Thumbs = 15;
+    }
+}
