@@ -627,16 +627,16 @@ namespace FPAgileTP
             try
             {
                 Logger.LogInfo("preview call back start");
-                m_capState = CaptureState;
 
-                if (m_capState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_BOTTOM || m_capState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_CENTER ||
-                         m_capState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_TOP)
+                // A pad event goes to m_UIState only; m_capState keeps the capture's own state.
+                if (CaptureState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_BOTTOM || CaptureState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_CENTER ||
+                         CaptureState == TpApiDevice.eCaptureState.CSTATE_UI_PAD_TOP)
                 {
                     // Only one pad event can be pending at a time. A new one that arrives before
                     // PreviewInvoke clears m_UIState is dropped.
                     if (m_UIState == TpApiDevice.eCaptureState.CSTATE_NONE)
                     {
-                        m_UIState = m_capState;
+                        m_UIState = CaptureState;
                     }
                     else
                     {
@@ -644,7 +644,7 @@ namespace FPAgileTP
                         return 0;
                     }
                 }
-                else if (m_capState == TpApiDevice.eCaptureState.CSTATE_PREVIEW)
+                else if ((m_capState = CaptureState) == TpApiDevice.eCaptureState.CSTATE_PREVIEW)
                 {
                     if (m_capType == TpApiDevice.eCaptureType.CTYPE_FLAT3)
                     {
