@@ -970,7 +970,7 @@ namespace FPAgileTP
                 // StopCapture aborts the capture and also tears down the API. InitAgileTP must run
                 // again before the next StartCapture. Any exception here is swallowed.
                 m_Device.CaptureControl(TpApiDevice.eCapControl.CONTROL_ABORT);
-                m_bCaptureInProgress = false;
+                CaptureCleanup(false);
                 m_initialized = false;
                 UnInitAgileTP();
             }
