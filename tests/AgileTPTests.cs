@@ -1,4 +1,3 @@
-using FPAgileTP;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -22,7 +21,7 @@ namespace FPAgileTP.Tests
         private readonly Form form = new Form { ClientSize = new Size(500, 400) };
         private readonly PictureBox box = new PictureBox { Bounds = new Rectangle(0, 0, 400, 300) };
         private readonly AgileTP agileTP;
-        // Answers every message box with the button named answer, and keeps the captions it answered.
+        // Answers every message box with the button named answer (or its only one), and keeps the captions it answered.
         private readonly Timer dialogs = new Timer { Interval = 50 };
         private readonly List<string> answered = new List<string>();
         private string answer = "OK";
@@ -37,7 +36,7 @@ namespace FPAgileTP.Tests
             {
                 Form dialog = Application.OpenForms[Application.OpenForms.Count - 1];
                 foreach (Control button in dialog.Controls)
-                    if (dialog != form && button.Text == answer)
+                    if (dialog != form && (button.Text == answer || dialog.Controls.Count == 1))
                     {
                         answered.Add(dialog.Text);
                         ((Button)button).PerformClick();
@@ -78,11 +77,12 @@ namespace FPAgileTP.Tests
             return devices[0];
         }
 
-        private static TpApiDevice.s_442TriLED Leds()
+        // The right four, left four and thumb LEDs.
+        private static TpApiDevice.eLEDState[] Leds(TpApiDevice scanner)
         {
             TpApiDevice.s_442TriLED leds = new TpApiDevice.s_442TriLED();
-            Scanner().GetDeviceUI(TpApiDevice.eUIType.UITYPE_BIOMETRIC_VISIO, ref leds);
-            return leds;
+            scanner.GetDeviceUI(TpApiDevice.eUIType.UITYPE_BIOMETRIC_VISIO, ref leds);
+            return new[] { leds.right_four_progress, leds.left_four_progress, leds.thumb_progress };
         }
 
         // Pumps the form's messages until done holds, for 5 seconds at most.
@@ -106,6 +106,42 @@ namespace FPAgileTP.Tests
         }
 
         [Fact]
+        public void InitialiseOpensTheScanner()
+        {
+            Assert.Equal(301, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Preview();
+            Assert.True(agileTP.m_initialized);
+        }
+
+        [Theory]
+        [InlineData(C.RightSlap, 0)]
+        [InlineData(C.LeftSlap, 1)]
+        [InlineData(C.Thumbs, 2)]
+        public void SlapPreviewFitsTheBoxAndBlinksItsLed(int slapType, int blinking)
+        {
+            box.Bounds = new Rectangle(0, 0, 100, 300);
+            agileTP.InitAgileTP();
+            Assert.Equal(0, agileTP.StartCapture(slapType, null, box, form));
+            Assert.Equal(new Rectangle(0, 125, 100, 50), box.Bounds);
+            Assert.True(Until(() => box.Image != null));
+            Assert.Equal(new Size(100, 50), box.Image.Size);
+            TpApiDevice.eLEDState[] leds = Leds(Scanner());
+            for (int i = 0; i < leds.Length; i++)
+                Assert.Equal(i == blinking ? TpApiDevice.eLEDState.LEDSTATE_BLINK4 : TpApiDevice.eLEDState.LEDSTATE_OFF, leds[i]);
+        }
+
+        [Fact]
+        public void ChosenFingersAreTheScannersMask()
+        {
+            bool[] dfcMapping = new bool[11];
+            dfcMapping[(int)P.RightIndexFinger] = dfcMapping[(int)P.RightMiddleFinger] = true;
+            dfcMapping[(int)P.LeftThumb] = dfcMapping[(int)P.LeftLittleFinger] = true;
+            agileTP.InitAgileTP();
+            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, dfcMapping, box, form));
+            Assert.Equal(TpApiDevice.BIT_RINDEX | TpApiDevice.BIT_RMIDDLE | TpApiDevice.BIT_LTHUMB | TpApiDevice.BIT_LLITTLE, Scanner().DfcControl);
+        }
+
+        [Fact]
         public void CaptureIsAcceptedAndHandedOn()
         {
             Platen(new Rectangle(0, 0, 100, 100));
@@ -119,12 +155,102 @@ namespace FPAgileTP.Tests
             Assert.Equal(0, agileTP.finishedImageBuf[50 * 200 + 50]);
             Assert.Equal(255, agileTP.finishedImageBuf[50 * 200 + 150]);
             Assert.NotNull(box.Image);
-            Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_ON, Leds().right_four_progress);
+            Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_ON, Leds(Scanner())[0]);
 
             box.Image = null;
             Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
             Assert.True(Until(() => box.Image != null));
             Assert.Equal(1, captured);
+        }
+    
+        [Theory]
+        [InlineData(TpApiDevice.eCaptureState.CSTATE_ABORTED, true, null)]
+        [InlineData(TpApiDevice.eCaptureState.CSTATE_CANCELED, true, null)]
+        [InlineData(TpApiDevice.eCaptureState.CSTATE_FAILED, false, "Capture Error")]
+        [InlineData(TpApiDevice.eCaptureState.CSTATE_REJECTED, false, null)]
+        [InlineData(TpApiDevice.eCaptureState.CSTATE_TOOFAST, false, "Capture Error")]
+        public void FailedCaptureClearsTheBox(TpApiDevice.eCaptureState reported, bool red, string message)
+        {
+            int captured = 0;
+            agileTP.FPCaptured += () => captured++;
+            Preview();
+            agileTP.StartCapture(C.RightSlap, null, box, form);
+            Assert.True(Until(() => captured == 1));
+
+            Scanner().TP_ImgCallBk(reported, null, Size.Empty);
+            Assert.True(Until(() => box.Image == null && agileTP.IsCapturedFinish));
+            Assert.Equal(red ? TpApiDevice.eLEDState.LEDSTATE_RED : TpApiDevice.eLEDState.LEDSTATE_ON, Leds(Scanner())[0]);
+            Assert.Equal(message == null ? new string[0] : new[] { message }, answered);
+
+            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.True(Until(() => box.Image != null));
+        }
+
+        [Fact]
+        public void PadButtonsCaptureAndStopThePreview()
+        {
+            int captured = 0;
+            agileTP.FPCaptured += () => captured++;
+            Preview();
+            Scanner().TP_ImgCallBk(TpApiDevice.eCaptureState.CSTATE_UI_PAD_CENTER, null, Size.Empty);
+            Assert.True(Until(() => captured == 1));
+
+            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Scanner().TP_ImgCallBk(TpApiDevice.eCaptureState.CSTATE_UI_PAD_BOTTOM, null, Size.Empty);
+            Assert.True(Until(() => agileTP.IsCapturedFinish));
+            Assert.Null(box.Image);
+            Assert.Equal(new[] { "Preview State", "Preview State" }, answered);
+        }
+
+        [Fact]
+        public void CalibrationNeedsACleanPlaten()
+        {
+            agileTP.InitAgileTP();
+            agileTP.CalibrationAgileTP();
+            Platen(new Rectangle(90, 40, 20, 20));
+            agileTP.CalibrationAgileTP();
+            Assert.Equal(new[] { "Calibrate Platen", "Calibrate Platen", "Calibrate Platen", "Calibration Error" }, answered);
+
+            Platen(Rectangle.Empty);
+            answer = "Cancel";
+            Assert.Equal(303, agileTP.StartCapture(C.RightSlap, null, box, form));
+            answer = "OK";
+            Assert.Equal(303, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(7, answered.Count);
+        }
+
+        [Fact]
+        public void StopCaptureThenInitialiseStartsOver()
+        {
+            Preview();
+            agileTP.StopCapture();
+            Application.DoEvents();
+            Preview();
+        }
+
+        [Fact]
+        public void ShutDownClosesTheScanner()
+        {
+            agileTP.InitAgileTP();
+            TpApiDevice scanner = Scanner();
+            agileTP.UnInitAgileTP();
+            Assert.False(scanner.DeviceConnected());
+            Assert.Equal(305, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_RED, Leds(scanner)[0]);
+        }
+
+        [Fact]
+        public void OpenDeviceAttachesTheCallbackAgain()
+        {
+            agileTP.InitAgileTP();
+            Scanner().TP_ImgCallBk = null;
+            agileTP.OpenDevice();
+            Preview();
+
+            agileTP.UnInitAgileTP();
+            agileTP.OpenDevice();
+            Assert.Equal(new[] { "Open Error" }, answered);
         }
     }
 }
