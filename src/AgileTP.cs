@@ -251,15 +251,16 @@ namespace FPAgileTP
 
             stride += xsize;
 
-            // The Bitmap wraps buf without copying it. The pointer stays pinned only inside the
-            // fixed block, so the bitmap shown later depends on the managed array staying where it
-            // is.
+            // buf stays pinned only inside the fixed block, so the Bitmap gets its own copy of the
+            // pixels; the bitmap shown later no longer depends on where the managed array lies.
             unsafe
             {
                 fixed (byte* p = buf)
                 {
-                    IntPtr ptr = (IntPtr)p;
-                    img = new Bitmap(xsize, ysize, stride, m_format, ptr);
+                    img = new Bitmap(xsize, ysize, m_format);
+                    BitmapData bits = img.LockBits(new Rectangle(0, 0, xsize, ysize), ImageLockMode.WriteOnly, m_format);
+                    Buffer.MemoryCopy(p, (void*)bits.Scan0, bits.Stride * ysize, stride * ysize);
+                    img.UnlockBits(bits);
                 }
             }
 

@@ -145,16 +145,20 @@ namespace FPAgileTP.Tests
         public void CaptureIsAcceptedAndHandedOn()
         {
             Platen(new Rectangle(0, 0, 100, 100));
+            box.Bounds = new Rectangle(0, 0, 100, 300);
             int captured = 0;
             agileTP.FPCaptured += () => captured++;
             Preview();
 
             Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
             Assert.True(Until(() => captured == 1));
-            Assert.Equal(200 * 100, agileTP.finishedImageBuf.Length);
-            Assert.Equal(0, agileTP.finishedImageBuf[50 * 200 + 50]);
-            Assert.Equal(255, agileTP.finishedImageBuf[50 * 200 + 150]);
-            Assert.NotNull(box.Image);
+            Assert.Equal(100 * 50, agileTP.finishedImageBuf.Length);
+            Assert.Equal(0, agileTP.finishedImageBuf[25 * 100 + 25]);
+            Assert.Equal(255, agileTP.finishedImageBuf[25 * 100 + 75]);
+            // The box keeps the final frame's pixels when the collector moves its buffer.
+            GC.Collect();
+            for (int i = 0; i < 1000; i++) GC.KeepAlive(new byte[4000]);
+            Assert.Equal(Color.FromArgb(255, 255, 255), ((Bitmap)box.Image).GetPixel(75, 25));
             Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_ON, Leds(Scanner())[0]);
 
             box.Image = null;
