@@ -849,6 +849,17 @@ namespace FPAgileTP
                     if ((rc != TpApiError.TPAPI_OK) || (!supported))
                         return 302;
 
+                    // Chosen fingers take a four-finger slap. If slapType matches none of these,
+                    // m_capType keeps its previous value.
+                    if (dfcMapping != null)
+                        m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4;
+                    else if (slapType == C.RightSlap)
+                        m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_RIGHT;
+                    else if (slapType == C.LeftSlap)
+                        m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_LEFT;
+                    else if (slapType == C.Thumbs)
+                        m_capType = TpApiDevice.eCaptureType.CTYPE_THUMB_BANDED;
+
                     m_baseType = capTypeInfo[(int)m_capType].base_ctype;
                     rc = m_Device.IsCalibrated(m_baseType, ref supported);
 
@@ -891,7 +902,6 @@ namespace FPAgileTP
 
                     if (dfcMapping != null)
                     {
-                        m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4;
                         // Each true entry sets that finger's bit in the mask. dfcMapping must be
                         // indexable by every finger index of P.
                         UInt32 dfcCTRL = (UInt32)(
@@ -911,14 +921,6 @@ namespace FPAgileTP
                     }
                     else
                     {
-                        // If slapType matches none of these, m_capType keeps its previous value.
-                        if (slapType == C.RightSlap)
-                            m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_RIGHT;
-                        else if (slapType == C.LeftSlap)
-                            m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_LEFT;
-                        else if (slapType == C.Thumbs)
-                            m_capType = TpApiDevice.eCaptureType.CTYPE_THUMB_BANDED;
-
                         rc = m_Device.StartPreview(m_capType, capMode, ImageBox.Size);
                     }
                     // The LED blinks before the preview result is checked. If the preview failed

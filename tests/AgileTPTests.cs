@@ -137,8 +137,13 @@ namespace FPAgileTP.Tests
             dfcMapping[(int)P.RightIndexFinger] = dfcMapping[(int)P.RightMiddleFinger] = true;
             dfcMapping[(int)P.LeftThumb] = dfcMapping[(int)P.LeftLittleFinger] = true;
             agileTP.InitAgileTP();
+            // The checks before the preview are made for the type it starts: its resolution is set to 500.
+            uint resolution = 1000;
+            Scanner().SetResolution(TpApiDevice.eCaptureType.CTYPE_SLAP4, resolution);
             Assert.Equal(0, agileTP.StartCapture(C.RightSlap, dfcMapping, box, form));
             Assert.Equal(TpApiDevice.BIT_RINDEX | TpApiDevice.BIT_RMIDDLE | TpApiDevice.BIT_LTHUMB | TpApiDevice.BIT_LLITTLE, Scanner().DfcControl);
+            Scanner().GetResolution(TpApiDevice.eCaptureType.CTYPE_SLAP4, ref resolution);
+            Assert.Equal(500u, resolution);
         }
 
         [Fact]
