@@ -270,7 +270,11 @@ namespace FPAgileTP
             img.Palette = palette;
             img.SetResolution(m_capRes, m_capRes);
 
+            // The frame it replaces is disposed, so its native bitmap is released at once.
+            Image previous = ImageBox.Image;
             ImageBox.Image = img;
+            if (previous != null)
+                previous.Dispose();
 
             // This is cleared outside the lock, so only the entry check is guarded. A second
             // caller that arrives while a frame is being drawn skips that frame instead of waiting
@@ -302,25 +306,24 @@ namespace FPAgileTP
             {
                 // Assembler/Manufacturer
                 m_devInfo.Make = "";
-                // Each byte is appended as its numeric value, not as a character, and the loop
-                // stops at the first zero byte.
+                // Each byte is appended as a character, and the loop stops at the first zero byte.
                 for (int i = 0; (i < di.assy_make.Length) && (di.assy_make[i] != 0); i++)
-                    m_devInfo.Make += di.assy_make[i].ToString();
+                    m_devInfo.Make += (char)di.assy_make[i];
 
                 // Assembler/Model
                 m_devInfo.Model = "";
                 for (int i = 0; (i < di.assy_model.Length) && (di.assy_model[i] != 0); i++)
-                    m_devInfo.Model += di.assy_model[i].ToString();
+                    m_devInfo.Model += (char)di.assy_model[i];
 
                 // Assembler/Serial Number
                 m_devInfo.SN = "";
                 for (int i = 0; (i < di.assy_sn.Length) && (di.assy_sn[i] != 0); i++)
-                    m_devInfo.SN += di.assy_sn[i].ToString();
+                    m_devInfo.SN += (char)di.assy_sn[i];
 
                 // Software Version
                 m_devInfo.Version = "";
                 for (int i = 0; (i < di.sw_version.Length) && (di.sw_version[i] != 0); i++)
-                    m_devInfo.Version += di.sw_version[i].ToString();
+                    m_devInfo.Version += (char)di.sw_version[i];
             }
             else MessageBox.Show(rc.ToString() + " error retrieving deviceInfo", "GetDeviceInfo Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
@@ -830,8 +833,10 @@ namespace FPAgileTP
                 ImageBox = imgBox;
                 frm = frm1;
                 Logger.LogInfo("capture Start..");
-                // The graphics object is created again on every call, and only UnInitAgileTP
-                // disposes the last one.
+                // The graphics object is created again on every call, for the box passed in; the
+                // previous one is disposed first, and UnInitAgileTP disposes the last one.
+                if (imageGraphic != null)
+                    imageGraphic.Dispose();
                 imageGraphic = ImageBox.CreateGraphics();
                 greyPalette();
                 speedPalette();
@@ -844,11 +849,6 @@ namespace FPAgileTP
                 {
                     bool supported = false;
 
-                    // a device is opened, make sure capture type is supported on this device
-                    TpApiError rc = m_Device.IsCaptureTypeSupported(m_capType, ref supported);
-                    if ((rc != TpApiError.TPAPI_OK) || (!supported))
-                        return 302;
-
                     // Chosen fingers take a four-finger slap. If slapType matches none of these,
                     // m_capType keeps its previous value.
                     if (dfcMapping != null)
@@ -859,6 +859,11 @@ namespace FPAgileTP
                         m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_LEFT;
                     else if (slapType == C.Thumbs)
                         m_capType = TpApiDevice.eCaptureType.CTYPE_THUMB_BANDED;
+
+                    // a device is opened, make sure capture type is supported on this device
+                    TpApiError rc = m_Device.IsCaptureTypeSupported(m_capType, ref supported);
+                    if ((rc != TpApiError.TPAPI_OK) || (!supported))
+                        return 302;
 
                     m_baseType = capTypeInfo[(int)m_capType].base_ctype;
                     rc = m_Device.IsCalibrated(m_baseType, ref supported);
