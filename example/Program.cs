@@ -24,7 +24,7 @@ namespace Example
             agileTP.FPCaptured += () => Console.WriteLine("Captured " + agileTP.finishedImageBuf.Length + " bytes");
             scan.Click += (sender, e) =>
             {
-                int rc = agileTP.StartCapture(C.RightSlap, null, box, form);
+                int rc = agileTP.StartCapture(SlapType.RightSlap, null, box, form);
                 if (rc != 0) MessageBox.Show("StartCapture returned " + rc, "Scan");
             };
             calibrate.Click += (sender, e) => agileTP.CalibrationAgileTP();

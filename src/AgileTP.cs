@@ -853,11 +853,11 @@ namespace FPAgileTP
                     // m_capType keeps its previous value.
                     if (dfcMapping != null)
                         m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4;
-                    else if (slapType == C.RightSlap)
+                    else if (slapType == SlapType.RightSlap)
                         m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_RIGHT;
-                    else if (slapType == C.LeftSlap)
+                    else if (slapType == SlapType.LeftSlap)
                         m_capType = TpApiDevice.eCaptureType.CTYPE_SLAP4_LEFT;
-                    else if (slapType == C.Thumbs)
+                    else if (slapType == SlapType.Thumbs)
                         m_capType = TpApiDevice.eCaptureType.CTYPE_THUMB_BANDED;
 
                     // a device is opened, make sure capture type is supported on this device
@@ -908,19 +908,19 @@ namespace FPAgileTP
                     if (dfcMapping != null)
                     {
                         // Each true entry sets that finger's bit in the mask. dfcMapping must be
-                        // indexable by every finger index of P.
+                        // indexable by every finger index of FingerPosition.
                         UInt32 dfcCTRL = (UInt32)(
-                          (dfcMapping[(int)P.RightThumb] ? (int)TpApiDevice.BIT_RTHUMB : 0) |
-                          (dfcMapping[(int)P.RightIndexFinger] ? (int)TpApiDevice.BIT_RINDEX : 0) |
-                          (dfcMapping[(int)P.RightMiddleFinger] ? (int)TpApiDevice.BIT_RMIDDLE : 0) |
-                          (dfcMapping[(int)P.RightRingFinger] ? (int)TpApiDevice.BIT_RRING : 0) |
-                          (dfcMapping[(int)P.RightLittleFinger] ? (int)TpApiDevice.BIT_RLITTLE : 0) |
+                          (dfcMapping[(int)FingerPosition.RightThumb] ? (int)TpApiDevice.BIT_RTHUMB : 0) |
+                          (dfcMapping[(int)FingerPosition.RightIndexFinger] ? (int)TpApiDevice.BIT_RINDEX : 0) |
+                          (dfcMapping[(int)FingerPosition.RightMiddleFinger] ? (int)TpApiDevice.BIT_RMIDDLE : 0) |
+                          (dfcMapping[(int)FingerPosition.RightRingFinger] ? (int)TpApiDevice.BIT_RRING : 0) |
+                          (dfcMapping[(int)FingerPosition.RightLittleFinger] ? (int)TpApiDevice.BIT_RLITTLE : 0) |
 
-                          (dfcMapping[(int)P.LeftThumb] ? (int)TpApiDevice.BIT_LTHUMB : 0) |
-                          (dfcMapping[(int)P.LeftIndexFinger] ? (int)TpApiDevice.BIT_LINDEX : 0) |
-                          (dfcMapping[(int)P.LeftMiddleFinger] ? (int)TpApiDevice.BIT_LMIDDLE : 0) |
-                          (dfcMapping[(int)P.LeftRingFinger] ? (int)TpApiDevice.BIT_LRING : 0) |
-                          (dfcMapping[(int)P.LeftLittleFinger] ? (int)TpApiDevice.BIT_LLITTLE : 0));
+                          (dfcMapping[(int)FingerPosition.LeftThumb] ? (int)TpApiDevice.BIT_LTHUMB : 0) |
+                          (dfcMapping[(int)FingerPosition.LeftIndexFinger] ? (int)TpApiDevice.BIT_LINDEX : 0) |
+                          (dfcMapping[(int)FingerPosition.LeftMiddleFinger] ? (int)TpApiDevice.BIT_LMIDDLE : 0) |
+                          (dfcMapping[(int)FingerPosition.LeftRingFinger] ? (int)TpApiDevice.BIT_LRING : 0) |
+                          (dfcMapping[(int)FingerPosition.LeftLittleFinger] ? (int)TpApiDevice.BIT_LLITTLE : 0));
 
                         rc = m_Device.StartPreviewDFC(m_capType, capMode, dfcCTRL, ImageBox.Size);
                     }

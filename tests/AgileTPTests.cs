@@ -101,22 +101,22 @@ namespace FPAgileTP.Tests
         private void Preview()
         {
             agileTP.InitAgileTP();
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.True(Until(() => box.Image != null));
         }
 
         [Fact]
         public void InitialiseOpensTheScanner()
         {
-            Assert.Equal(301, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(301, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Preview();
             Assert.True(agileTP.m_initialized);
         }
 
         [Theory]
-        [InlineData(C.RightSlap, 0)]
-        [InlineData(C.LeftSlap, 1)]
-        [InlineData(C.Thumbs, 2)]
+        [InlineData(SlapType.RightSlap, 0)]
+        [InlineData(SlapType.LeftSlap, 1)]
+        [InlineData(SlapType.Thumbs, 2)]
         public void SlapPreviewFitsTheBoxAndBlinksItsLed(int slapType, int blinking)
         {
             box.Bounds = new Rectangle(0, 0, 100, 300);
@@ -134,13 +134,13 @@ namespace FPAgileTP.Tests
         public void ChosenFingersAreTheScannersMask()
         {
             bool[] dfcMapping = new bool[11];
-            dfcMapping[(int)P.RightIndexFinger] = dfcMapping[(int)P.RightMiddleFinger] = true;
-            dfcMapping[(int)P.LeftThumb] = dfcMapping[(int)P.LeftLittleFinger] = true;
+            dfcMapping[(int)FingerPosition.RightIndexFinger] = dfcMapping[(int)FingerPosition.RightMiddleFinger] = true;
+            dfcMapping[(int)FingerPosition.LeftThumb] = dfcMapping[(int)FingerPosition.LeftLittleFinger] = true;
             agileTP.InitAgileTP();
             // The checks before the preview are made for the type it starts: its resolution is set to 500.
             uint resolution = 1000;
             Scanner().SetResolution(TpApiDevice.eCaptureType.CTYPE_SLAP4, resolution);
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, dfcMapping, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, dfcMapping, box, form));
             Assert.Equal(TpApiDevice.BIT_RINDEX | TpApiDevice.BIT_RMIDDLE | TpApiDevice.BIT_LTHUMB | TpApiDevice.BIT_LLITTLE, Scanner().DfcControl);
             Scanner().GetResolution(TpApiDevice.eCaptureType.CTYPE_SLAP4, ref resolution);
             Assert.Equal(500u, resolution);
@@ -155,7 +155,7 @@ namespace FPAgileTP.Tests
             agileTP.FPCaptured += () => captured++;
             Preview();
 
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.True(Until(() => captured == 1));
             Assert.Equal(100 * 50, agileTP.finishedImageBuf.Length);
             Assert.Equal(0, agileTP.finishedImageBuf[25 * 100 + 25]);
@@ -167,7 +167,7 @@ namespace FPAgileTP.Tests
             Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_ON, Leds(Scanner())[0]);
 
             box.Image = null;
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.True(Until(() => box.Image != null));
             Assert.Equal(1, captured);
         }
@@ -183,7 +183,7 @@ namespace FPAgileTP.Tests
             int captured = 0;
             agileTP.FPCaptured += () => captured++;
             Preview();
-            agileTP.StartCapture(C.RightSlap, null, box, form);
+            agileTP.StartCapture(SlapType.RightSlap, null, box, form);
             Assert.True(Until(() => captured == 1));
 
             Scanner().TP_ImgCallBk(reported, null, Size.Empty);
@@ -191,7 +191,7 @@ namespace FPAgileTP.Tests
             Assert.Equal(red ? TpApiDevice.eLEDState.LEDSTATE_RED : TpApiDevice.eLEDState.LEDSTATE_ON, Leds(Scanner())[0]);
             Assert.Equal(message == null ? new string[0] : new[] { message }, answered);
 
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.True(Until(() => box.Image != null));
         }
 
@@ -204,7 +204,7 @@ namespace FPAgileTP.Tests
             Scanner().TP_ImgCallBk(TpApiDevice.eCaptureState.CSTATE_UI_PAD_CENTER, null, Size.Empty);
             Assert.True(Until(() => captured == 1));
 
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Scanner().TP_ImgCallBk(TpApiDevice.eCaptureState.CSTATE_UI_PAD_BOTTOM, null, Size.Empty);
             Assert.True(Until(() => agileTP.IsCapturedFinish));
             Assert.Null(box.Image);
@@ -222,10 +222,10 @@ namespace FPAgileTP.Tests
 
             Platen(Rectangle.Empty);
             answer = "Cancel";
-            Assert.Equal(303, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(303, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             answer = "OK";
-            Assert.Equal(303, agileTP.StartCapture(C.RightSlap, null, box, form));
-            Assert.Equal(0, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(303, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
+            Assert.Equal(0, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.Equal(7, answered.Count);
         }
 
@@ -245,7 +245,7 @@ namespace FPAgileTP.Tests
             TpApiDevice scanner = Scanner();
             agileTP.UnInitAgileTP();
             Assert.False(scanner.DeviceConnected());
-            Assert.Equal(305, agileTP.StartCapture(C.RightSlap, null, box, form));
+            Assert.Equal(305, agileTP.StartCapture(SlapType.RightSlap, null, box, form));
             Assert.Equal(TpApiDevice.eLEDState.LEDSTATE_RED, Leds(scanner)[0]);
         }
 

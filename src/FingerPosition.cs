@@ -1,7 +1,7 @@
 namespace FPAgileTP
 {
     // The ten fingers, as the finger position codes of the ANSI/NIST standard; each indexes dfcMapping.
-    public enum P
+    public enum FingerPosition
     {
         RightThumb = 1,
         RightIndexFinger = 2,
