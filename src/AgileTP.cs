@@ -366,13 +366,13 @@ namespace FPAgileTP
                         // Get Assembler/Model
                         for (uint i = 0; i < size; i++)
                         {
-                            TpApi.s_regDevInfo x = m_tpDevices[i].GetRegDevInfo();
+                            TpApi.s_regDevInfo regDevInfo = m_tpDevices[i].GetRegDevInfo();
 
                             // The model names of all listed devices are appended into one string.
                             // With more than one device attached, the comparison with "MORPHOTOP"
                             // will therefore not match.
-                            for (int p = 0; (p < x.assy_model.Length) && (x.assy_model[p] != 0); p++)
-                                Model += x.assy_model[p].ToString();
+                            for (int p = 0; (p < regDevInfo.assy_model.Length) && (regDevInfo.assy_model[p] != 0); p++)
+                                Model += regDevInfo.assy_model[p].ToString();
                         }
 
                         if (size > 0)
@@ -514,9 +514,6 @@ namespace FPAgileTP
                         break;
                     case TpApiDevice.eCaptureState.CSTATE_STARTED:
                         Logger.LogDebug("Capture states CSTATE_STARTED");
-                        // Opening the Visio UI exits straight after clearing UI state.
-                        TpApiDevice.eCaptureType baseType = capTypeInfo[(int)m_capType].base_ctype;
-
                         ImageBox.Invalidate();
                         break;
                     case TpApiDevice.eCaptureState.CSTATE_CAPTURED:
@@ -792,7 +789,7 @@ namespace FPAgileTP
                 uint resolution = 0;
                 if (m_Device.GetResolution(m_capType, ref resolution) == TpApiError.TPAPI_OK)
                 {
-                    m_capRes = (float)resolution;
+                    m_capRes = resolution;
                 }
             }
             else if (!connected && m_Connected)
